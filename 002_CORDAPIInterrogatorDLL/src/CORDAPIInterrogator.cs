@@ -76,6 +76,7 @@ namespace CORDAPIInterrogatorDLL
             }
             catch (Exception e) {
                 this.logOutput(e.Message);
+                Environment.ExitCode = 1;
             }
             finally  {
                 // After this the writer is closed, and any later logOutput call to the log file on
@@ -162,7 +163,8 @@ namespace CORDAPIInterrogatorDLL
             Stream ReceiveStream = resp.GetResponseStream();
 
             if (ReceiveStream != null)
-                aRetVal = new StreamReader(ReceiveStream).ReadToEnd();
+                using (StreamReader reader = new StreamReader(ReceiveStream))
+                    aRetVal = reader.ReadToEnd();
 
             return aRetVal;
         }
@@ -226,7 +228,8 @@ namespace CORDAPIInterrogatorDLL
 
                 foreach (string orgLink in this.moOrgLinkList)
                 {
-                    string orgData = getResponseString(this.getAPIResponse(orgLink));
+                    using HttpWebResponse orgResponse = this.getAPIResponse(orgLink);
+                    string orgData = getResponseString(orgResponse);
                     // Drops the first 38 characters of each record, which is taken to be the XML
                     // declaration, so the record can sit inside the single Organisations element.
                     // A response that is shorter than 38 characters throws here and the whole file
@@ -251,19 +254,19 @@ namespace CORDAPIInterrogatorDLL
             {
 
 
-                // If the FileStream constructor itself failed, both variables are still null, and
-                // these calls throw a NullReferenceException from inside the catch.
-                outputFileWriter.Close();
-                outputFileStream.Close();
+                // If the FileStream constructor itself failed, both variables are still null.
+                outputFileWriter?.Close();
+                outputFileStream?.Close();
 
                 // Rollback: a partial output file is deleted and the error is logged instead of
-                // rethrown. The exception is rethrown only when no file exists, and the rethrow
+                // rethrown, with exit code 1. The exception is rethrown only when no file exists, and the rethrow
                 // keeps the message but loses the original type and stack.
                 if (File.Exists(mOutputXMLFile))
                 {
                     File.Delete(mOutputXMLFile);
                     this.logOutput("Process rolled back - message = " + e.Message);
                     this.logOutput(mOutputXMLFile + " has been removed",CORDAPIInterrogator.ENUM_OUTPUT_LEVEL.BOTH);
+                    Environment.ExitCode = 1;
                 }
                 else
                 {

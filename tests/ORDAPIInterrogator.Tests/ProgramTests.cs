@@ -100,7 +100,7 @@ namespace ORDAPIInterrogator.Tests
         {
             var (exitCode, _) = run(withHeaderFile, stub.SyncURL, lastChangeDate);
 
-            Assert.Equal(0, exitCode);
+            Assert.Equal(1, exitCode);
             Assert.Empty(Directory.GetFiles(folder, "APISyncFile_*.xml"));
             Assert.Contains(message, File.ReadAllText(Path.Combine(folder, "APILogFile.log")));
         }
